@@ -57,9 +57,9 @@ namespace WinCaApiEE.Controllers
                 }
 
 
-                if (!caStore.EndsWith("\\"))
+                if (!caStore.EndsWith(Path.DirectorySeparatorChar.ToString()))
                 {
-                    return caStore + "\\";
+                    return caStore + Path.DirectorySeparatorChar;
                 } else 
                 {
                     return caStore;
