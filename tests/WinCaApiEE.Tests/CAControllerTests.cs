@@ -28,6 +28,11 @@ namespace WinCaApiEE.Tests
         private static readonly HttpClient Client = CreateClient();
         private static readonly AsymmetricCipherKeyPair Keys = CreateKeys();
 
+        public CAControllerTests()
+        {
+            Directory.CreateDirectory(Store);
+        }
+
         [Fact]
         public void Root_AnswersWithHostAndLogsFirstCall()
         {
