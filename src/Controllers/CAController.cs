@@ -185,7 +185,7 @@ namespace WinCaApiEE.Controllers
                     string exists = auth.GuidList.Where(kvp => kvp.Key.Equals(requestGuid)).FirstOrDefault().Value;
                     if (exists == null)
                     {
-                        auth.GuidList.Add(requestGuid, "1");
+                        auth.GuidList.Add(requestGuid, "0");
 
                         File.WriteAllText(this.CAAuthFile, JsonConvert.SerializeObject(auth, Formatting.Indented));
                     }
@@ -209,7 +209,7 @@ namespace WinCaApiEE.Controllers
                 string crlBytes = adcsSvr.QueryCABaseCrl();
                 X509Crl crl = new X509CrlParser().ReadCrl(Convert.FromBase64String(crlBytes));
                 var response = new HttpResponseMessage(HttpStatusCode.OK);
-                var crlStream = new MemoryStream(Encoding.UTF8.GetBytes(crlBytes));
+                var crlStream = new MemoryStream(Convert.FromBase64String(crlBytes));
                 response.Content = new StreamContent(crlStream);
                 response.Content.Headers.ContentType = new MediaTypeHeaderValue(@"application/pkix-crl");
                 return response;
@@ -341,7 +341,7 @@ namespace WinCaApiEE.Controllers
 
                 response = this.RevokeCertificate(req);
                 Log.Debug(response.Message);
-                return this.SendResponse(response, (HttpStatusCode)response.ErrorCode);
+                return this.SendResponse(response, HttpStatusCode.OK);
             } catch (Exception e)
             {
                 return this.HandleException(e, response);
@@ -501,7 +501,7 @@ namespace WinCaApiEE.Controllers
                 foreach (var certificate in certs)
                 {
                     var x509cert3 = new X509Certificate3(certificate);
-                    var crls = x509cert.GetCrls();
+                    var crls = x509cert3.GetCrls();
                     foreach (var crl in crls)
                     {
                         if (cert.Thumbprint == certificate.Thumbprint)
@@ -643,7 +643,7 @@ namespace WinCaApiEE.Controllers
                 {
                     GuidList = new Dictionary<string, string>(),
                 };
-                auth.GuidList.Add(clientId, "1");
+                auth.GuidList.Add(clientId, "0");
                 File.WriteAllText(this.CAAuthFile, JsonConvert.SerializeObject(auth, Formatting.Indented));
             }
 
@@ -723,6 +723,7 @@ namespace WinCaApiEE.Controllers
             {
                 response.ErrorCode = 3;
                 response.Message = res.Item5;
+                return response;
             }
             else
             {
@@ -963,11 +964,11 @@ namespace WinCaApiEE.Controllers
 
         private HttpResponseMessage ValidateClientCertificate()
         {
-            //Exclude PUB REST API
+            //No client certificate over plain http
             if (this.Request.RequestUri.AbsoluteUri.Contains("http://"))
             {
                 //Cannot init cert in this case
-                return null;
+                return this.SendResponse(new APIGenericResponse() { ErrorCode = 401, Message = "Client certificate authentication requires https." }, HttpStatusCode.Unauthorized);
             }
 
             X509Certificate2 cert = null;

@@ -27,6 +27,8 @@ namespace WinCaApiEE.Tests
         private const string Store = "TestData/Store/";
         private static readonly HttpClient Client = CreateClient();
         private static readonly AsymmetricCipherKeyPair Keys = CreateKeys();
+        private static readonly string CallerGuid = Guid.NewGuid().ToString();
+        private static readonly string Caller = CreateCaller();
 
         public CAControllerTests()
         {
@@ -81,8 +83,8 @@ namespace WinCaApiEE.Tests
 
             Assert.Equal("CN=TestCA", new X509Certificate2(response.Content.ReadAsByteArrayAsync().Result).Subject);
             JObject auth = JObject.Parse(File.ReadAllText(Store + "authentication.json"));
-            Assert.Equal("1", (string)auth["GuidList"][first]);
-            Assert.Equal("1", (string)auth["GuidList"][second]);
+            Assert.Equal("0", (string)auth["GuidList"][first]);
+            Assert.Equal("0", (string)auth["GuidList"][second]);
         }
 
         [Fact]
@@ -96,7 +98,7 @@ namespace WinCaApiEE.Tests
         [Fact]
         public void Enroll_IssuesDeniesAndRejects()
         {
-            JObject issued = Json(Send(HttpMethod.Post, "enroll", new
+            JObject issued = Json(Post("enroll", new
             {
                 Base64Request = Csr("CN=ignored"),
                 CACertificateProfile = "User",
@@ -111,13 +113,13 @@ namespace WinCaApiEE.Tests
             Assert.Equal(10, (cert.NotAfter - cert.NotBefore).TotalDays, 3);
             Assert.Contains("alice@example.org", cert.Extensions["2.5.29.17"].Format(false));
 
-            JObject denied = Json(Send(HttpMethod.Post, "enroll", new { Base64Request = Csr("CN=Bob") }));
+            JObject denied = Json(Post("enroll", new { Base64Request = Csr("CN=Bob") }));
             Assert.Equal((int)DispositionResult.Denied, (int)denied["DispositionResult"]);
             Assert.Equal("The certificate request has been denied by the CA.", (string)denied["Message"]);
 
-            Assert.Equal(1, (int)Json(Send(HttpMethod.Post, "enroll", new { Base64Request = "" }))["ErrorCode"]);
-            Assert.Equal("The request is null.", (string)Json(Send(HttpMethod.Post, "enroll"))["Message"]);
-            Assert.Equal(HttpStatusCode.InternalServerError, Send(HttpMethod.Post, "enroll", new { Base64Request = "AAAA", CACertificateProfile = "User" }).StatusCode);
+            Assert.Equal(1, (int)Json(Post("enroll", new { Base64Request = "" }))["ErrorCode"]);
+            Assert.Equal("The request is null.", (string)Json(Post("enroll"))["Message"]);
+            Assert.Equal(HttpStatusCode.InternalServerError, Post("enroll", new { Base64Request = "AAAA", CACertificateProfile = "User" }).StatusCode);
         }
 
         [Fact]
@@ -125,6 +127,8 @@ namespace WinCaApiEE.Tests
         {
             string guid = Guid.NewGuid().ToString();
             Send(HttpMethod.Get, "cacert", null, guid);
+            Assert.Equal(HttpStatusCode.Unauthorized, Post("enroll/tlsclientcert", new { Username = guid, Base64Request = Csr("CN=" + guid) }).StatusCode);
+            Enable(guid);
             X509Certificate2 cert = Issue("enroll/tlsclientcert", new { Username = guid, Base64Request = Csr("CN=" + guid) });
             JObject row = (JObject)Json(Send(HttpMethod.Get, "query?serialNumber=" + cert.SerialNumber))["Certificates"][0];
             Assert.Equal("TlsClient", (string)row["CertificateTemplateName"]);
@@ -132,22 +136,30 @@ namespace WinCaApiEE.Tests
             HttpResponseMessage unknown = Send(HttpMethod.Post, "enroll/tlsclientcert", new { Username = "unknown", Base64Request = Csr("CN=unknown") });
             Assert.Equal(HttpStatusCode.Unauthorized, unknown.StatusCode);
             Assert.Equal("GUID not found", (string)Json(unknown)["Message"]);
+
+            string registered = File.ReadAllText(Store + "authentication.json");
+            File.Delete(Store + "authentication.json");
+            Assert.Equal(HttpStatusCode.Unauthorized, Post("enroll/tlsclientcert", new { Username = "first", Base64Request = Csr("CN=first") }).StatusCode);
+            File.WriteAllText(Store + "authentication.json", registered);
         }
 
         [Fact]
         public void Revoke_RevokesOnceAndValidatesRequest()
         {
             X509Certificate2 cert = Issue("enroll", new { Base64Request = Csr("CN=Carol"), CACertificateProfile = "User" });
-            JObject revoked = Json(Send(HttpMethod.Post, "revoke", new { SerialNumber = cert.SerialNumber, IssuerDN = cert.Issuer, RevocationReasonId = 4 }));
+            JObject revoked = Json(Post("revoke", new { SerialNumber = cert.SerialNumber, IssuerDN = cert.Issuer, RevocationReasonId = 4 }));
             Assert.Equal("CN=TestCA", (string)revoked["IssuerDN"]);
             Assert.Equal(4, (int)revoked["RevocationReasonId"]);
             Assert.NotNull((DateTime?)revoked["RevocationDate"]);
-            Assert.Equal(HttpStatusCode.InternalServerError, Send(HttpMethod.Post, "revoke", new { SerialNumber = cert.SerialNumber, IssuerDN = cert.Issuer, RevocationReasonId = 4 }).StatusCode);
+            Assert.Equal(HttpStatusCode.InternalServerError, Post("revoke", new { SerialNumber = cert.SerialNumber, IssuerDN = cert.Issuer, RevocationReasonId = 4 }).StatusCode);
+            HttpResponseMessage unknown = Post("revoke", new { SerialNumber = "0BADBEEF", IssuerDN = cert.Issuer, RevocationReasonId = 4 });
+            Assert.Equal(HttpStatusCode.OK, unknown.StatusCode);
+            Assert.Equal(3, (int)Json(unknown)["ErrorCode"]);
 
-            Assert.Equal("The request is null.", (string)Json(Send(HttpMethod.Post, "revoke"))["Message"]);
-            Assert.Equal(1, (int)Json(Send(HttpMethod.Post, "revoke", new { SerialNumber = "", IssuerDN = "CN=TestCA" }))["ErrorCode"]);
-            Assert.Equal(1, (int)Json(Send(HttpMethod.Post, "revoke", new { SerialNumber = "01", IssuerDN = "" }))["ErrorCode"]);
-            Assert.Equal("Wrong revocation reason.", (string)Json(Send(HttpMethod.Post, "revoke", new { SerialNumber = "01", IssuerDN = "CN=TestCA", RevocationReasonId = 11 }))["Message"]);
+            Assert.Equal("The request is null.", (string)Json(Post("revoke"))["Message"]);
+            Assert.Equal(1, (int)Json(Post("revoke", new { SerialNumber = "", IssuerDN = "CN=TestCA" }))["ErrorCode"]);
+            Assert.Equal(1, (int)Json(Post("revoke", new { SerialNumber = "01", IssuerDN = "" }))["ErrorCode"]);
+            Assert.Equal("Wrong revocation reason.", (string)Json(Post("revoke", new { SerialNumber = "01", IssuerDN = "CN=TestCA", RevocationReasonId = 11 }))["Message"]);
         }
 
         [Fact]
@@ -158,7 +170,7 @@ namespace WinCaApiEE.Tests
             Assert.Equal(-1, (int)valid["RevocationReasonId"]);
             Assert.Equal(JTokenType.Null, valid["RevocationDate"].Type);
 
-            Send(HttpMethod.Post, "revoke", new { SerialNumber = cert.SerialNumber, IssuerDN = cert.Issuer, RevocationReasonId = 1 });
+            Post("revoke", new { SerialNumber = cert.SerialNumber, IssuerDN = cert.Issuer, RevocationReasonId = 1 });
             JObject revoked = Json(Send(HttpMethod.Get, "status?serialNumber=" + cert.SerialNumber));
             Assert.Equal(1, (int)revoked["RevocationReasonId"]);
             Assert.NotNull((DateTime?)revoked["RevocationDate"]);
@@ -168,9 +180,9 @@ namespace WinCaApiEE.Tests
         public void Crl_ListsRevokedSerials()
         {
             X509Certificate2 cert = Issue("enroll", new { Base64Request = Csr("CN=Erin"), CACertificateProfile = "User" });
-            Send(HttpMethod.Post, "revoke", new { SerialNumber = cert.SerialNumber, IssuerDN = cert.Issuer, RevocationReasonId = 5 });
+            Post("revoke", new { SerialNumber = cert.SerialNumber, IssuerDN = cert.Issuer, RevocationReasonId = 5 });
 
-            X509Crl crl = new X509CrlParser().ReadCrl(Convert.FromBase64String(Send(HttpMethod.Get, "crl").Content.ReadAsStringAsync().Result));
+            X509Crl crl = new X509CrlParser().ReadCrl(Send(HttpMethod.Get, "crl").Content.ReadAsByteArrayAsync().Result);
             crl.Verify(DotNetUtilities.FromX509Certificate(CaCertificate()).GetPublicKey());
             Assert.NotNull(crl.GetRevokedCertificate(new BigInteger(cert.SerialNumber, 16)));
         }
@@ -179,7 +191,7 @@ namespace WinCaApiEE.Tests
         public void Query_FiltersEachWay()
         {
             string email = Guid.NewGuid() + "@example.org";
-            JObject issued = Json(Send(HttpMethod.Post, "enroll", new
+            JObject issued = Json(Post("enroll", new
             {
                 Base64Request = Csr("CN=Frank"),
                 CACertificateProfile = "User",
@@ -227,18 +239,16 @@ namespace WinCaApiEE.Tests
         [Fact]
         public void ClientCertificate_AuthenticatesRegisteredCallersOverHttps()
         {
-            string guid = Guid.NewGuid().ToString();
-            Send(HttpMethod.Get, "cacert", null, guid);
-            X509Certificate2 clientCert = Issue("enroll/tlsclientcert", new { Username = guid, Base64Request = Csr("CN=" + guid) });
             var body = new { Base64Request = Csr("CN=Henry"), CACertificateProfile = "User" };
 
-            JObject issued = Json(Send(HttpMethod.Post, "https://localhost/enroll", body, null, Pem(clientCert)));
+            JObject issued = Json(Post("enroll", body));
             Assert.Equal((int)DispositionResult.Issued, (int)issued["DispositionResult"]);
 
             Assert.Equal(HttpStatusCode.Unauthorized, Send(HttpMethod.Post, "https://localhost/enroll", body).StatusCode);
+            Assert.Equal(HttpStatusCode.Unauthorized, Send(HttpMethod.Post, "enroll", body, null, Caller).StatusCode);
             HttpResponseMessage unregistered = Send(HttpMethod.Post, "https://localhost/revoke", new { }, null, Pem(SelfSigned("CN=unregistered")));
             Assert.Equal("The given certificate is unauthenticated.", (string)Json(unregistered)["Message"]);
-            HttpResponseMessage otherIssuer = Send(HttpMethod.Post, "https://localhost/enroll", body, null, Pem(SelfSigned("CN=" + guid)));
+            HttpResponseMessage otherIssuer = Send(HttpMethod.Post, "https://localhost/enroll", body, null, Pem(SelfSigned("CN=" + CallerGuid)));
             Assert.Equal(HttpStatusCode.Unauthorized, otherIssuer.StatusCode);
             Assert.Equal("Issuer not match", (string)Json(otherIssuer)["Message"]);
         }
@@ -279,6 +289,25 @@ namespace WinCaApiEE.Tests
             return Client.SendAsync(request).Result;
         }
 
+        private static HttpResponseMessage Post(string url, object body = null)
+        {
+            return Send(HttpMethod.Post, "https://localhost/" + url, body, null, Caller);
+        }
+
+        private static string CreateCaller()
+        {
+            Send(HttpMethod.Get, "cacert", null, CallerGuid);
+            Enable(CallerGuid);
+            return Pem(Issue("enroll/tlsclientcert", new { Username = CallerGuid, Base64Request = Csr("CN=" + CallerGuid) }));
+        }
+
+        private static void Enable(string guid)
+        {
+            JObject auth = JObject.Parse(File.ReadAllText(Store + "authentication.json"));
+            auth["GuidList"][guid] = "1";
+            File.WriteAllText(Store + "authentication.json", auth.ToString());
+        }
+
         private static JObject Json(HttpResponseMessage response)
         {
             return JObject.Parse(response.Content.ReadAsStringAsync().Result);
@@ -292,7 +321,7 @@ namespace WinCaApiEE.Tests
 
         private static X509Certificate2 Issue(string url, object body)
         {
-            return new X509Certificate2(Convert.FromBase64String((string)Json(Send(HttpMethod.Post, url, body))["Certificate"]));
+            return new X509Certificate2(Convert.FromBase64String((string)Json(Post(url, body))["Certificate"]));
         }
 
         private static X509Certificate2 CaCertificate()
