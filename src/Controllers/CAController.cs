@@ -182,8 +182,8 @@ namespace WinCaApiEE.Controllers
                         };
                     }
 
-                    string exists = auth.GuidList.Where(kvp => kvp.Key.Equals(requestGuid)).FirstOrDefault().Value;
-                    if (exists == null)
+                    string permission = auth.GuidList.Where(kvp => kvp.Key.Equals(requestGuid)).FirstOrDefault().Value;
+                    if (permission == null)
                     {
                         auth.GuidList.Add(requestGuid, "0");
 
@@ -206,10 +206,10 @@ namespace WinCaApiEE.Controllers
             try
             {
                 ADCSServiceEx adcsSvr = new ADCSServiceEx(this.CAConfig);
-                string crlBytes = adcsSvr.QueryCABaseCrl();
-                X509Crl crl = new X509CrlParser().ReadCrl(Convert.FromBase64String(crlBytes));
+                string base64Crl = adcsSvr.QueryCABaseCrl();
+                X509Crl crl = new X509CrlParser().ReadCrl(Convert.FromBase64String(base64Crl));
                 var response = new HttpResponseMessage(HttpStatusCode.OK);
-                var crlStream = new MemoryStream(Convert.FromBase64String(crlBytes));
+                var crlStream = new MemoryStream(Convert.FromBase64String(base64Crl));
                 response.Content = new StreamContent(crlStream);
                 response.Content.Headers.ContentType = new MediaTypeHeaderValue(@"application/pkix-crl");
                 return response;
@@ -253,8 +253,8 @@ namespace WinCaApiEE.Controllers
             try
             {
                 ADCSServiceEx adcsSvr = new ADCSServiceEx(this.CAConfig);
-                string caChains = adcsSvr.QueryCACert();
-                X509Certificate3 certificate = new X509Certificate3(Convert.FromBase64String(caChains));
+                string base64CAcert = adcsSvr.QueryCACert();
+                X509Certificate3 certificate = new X509Certificate3(Convert.FromBase64String(base64CAcert));
                 string certChains = null;
                 if (certificate.Subject.Equals(certificate.Issuer))
                 {
@@ -416,36 +416,36 @@ namespace WinCaApiEE.Controllers
             try
             {
                 ADCSServiceEx adcsSvr = new ADCSServiceEx(this.CAConfig);
-                IList<ADCSSchema> lista;
+                IList<ADCSSchema> records;
                 if (!string.IsNullOrEmpty(serialNumber))
                 {
-                    lista = adcsSvr.ReadCertificatesFromCaDB("SerialNumber", serialNumber, "=", 0, 0);
+                    records = adcsSvr.ReadCertificatesFromCaDB("SerialNumber", serialNumber, "=", 0, 0);
                 } else if (!string.IsNullOrEmpty(email))
                 {
-                    lista = adcsSvr.ReadCertificatesFromCaDB("Email", email, "=", 0, 0);
+                    records = adcsSvr.ReadCertificatesFromCaDB("Email", email, "=", 0, 0);
                 } else if (validBefore > 0)
                 {
-                    lista = adcsSvr.ReadCertificatesFromCaDB("NotBefore", validBefore.ToString(), "<=", 0, 0);
+                    records = adcsSvr.ReadCertificatesFromCaDB("NotBefore", validBefore.ToString(), "<=", 0, 0);
                 } else if (validAfter > 0)
                 {
-                    lista = adcsSvr.ReadCertificatesFromCaDB("NotBefore", validAfter.ToString(), ">", 0, 0);
+                    records = adcsSvr.ReadCertificatesFromCaDB("NotBefore", validAfter.ToString(), ">", 0, 0);
                 } else if (expireBefore > 0)
                 {
-                    lista = adcsSvr.ReadCertificatesFromCaDB("NotAfter", expireBefore.ToString(), "<=", 0, 0);
+                    records = adcsSvr.ReadCertificatesFromCaDB("NotAfter", expireBefore.ToString(), "<=", 0, 0);
                 } else if (expireAfter > 0)
                 {
-                    lista = adcsSvr.ReadCertificatesFromCaDB("NotAfter", expireAfter.ToString(), ">", 0, 0);
+                    records = adcsSvr.ReadCertificatesFromCaDB("NotAfter", expireAfter.ToString(), ">", 0, 0);
                 } else if (requestIDfrom >= 0 && toID > requestIDfrom)
                 {
-                    lista = adcsSvr.ReadCertificatesFromCaDB("RequestID", "0", ">", requestIDfrom, toID);
+                    records = adcsSvr.ReadCertificatesFromCaDB("RequestID", "0", ">", requestIDfrom, toID);
                 }
                 else
                 {
-                    lista = adcsSvr.ReadCertificatesFromCaDB("RequestID", "1", "=", 0, 0);
+                    records = adcsSvr.ReadCertificatesFromCaDB("RequestID", "1", "=", 0, 0);
                 }
 
                 response.Certificates = new List<OurCertificate>();
-                foreach (ADCSSchema adcs in lista)
+                foreach (ADCSSchema adcs in records)
                 {
                     X509Certificate2 cert = new X509Certificate2(Convert.FromBase64String((string)adcs.RawCertificate));
                     response.Certificates.Add(new OurCertificate()
@@ -549,8 +549,8 @@ namespace WinCaApiEE.Controllers
                             };
 
                             var certRes = this.RequestCertificate(request);
-                            var base64 = Convert.FromBase64String(certRes.Certificate);
-                            response.TestIssuedCertificate = Convert.ToBase64String(base64);
+                            var certificateBytes = Convert.FromBase64String(certRes.Certificate);
+                            response.TestIssuedCertificate = Convert.ToBase64String(certificateBytes);
                         }
                     }
                     catch (Exception e)
@@ -647,8 +647,8 @@ namespace WinCaApiEE.Controllers
                 File.WriteAllText(this.CAAuthFile, JsonConvert.SerializeObject(auth, Formatting.Indented));
             }
 
-            string exists = auth.GuidList.Where(kvp => kvp.Key.Equals(clientId)).FirstOrDefault().Value;
-            if (string.IsNullOrEmpty(exists) || !exists.Equals("1"))
+            string permission = auth.GuidList.Where(kvp => kvp.Key.Equals(clientId)).FirstOrDefault().Value;
+            if (string.IsNullOrEmpty(permission) || !permission.Equals("1"))
             {
                 Log.Debug("GUID not found");
                 response.ErrorCode = 401;
@@ -794,18 +794,18 @@ namespace WinCaApiEE.Controllers
 
             if (req.SubjectAltNames != null && req.SubjectAltNames.Count > 0)
             {
-                foreach (var San in req.SubjectAltNames)
+                foreach (var san in req.SubjectAltNames)
                 {
-                    switch (San.OID)
+                    switch (san.OID)
                     {
                         case csOIDSANUPN:
-                            sb.Append(csOIDSANUPN_WIN + ":" + San.Value + Environment.NewLine);
+                            sb.Append(csOIDSANUPN_WIN + ":" + san.Value + Environment.NewLine);
                             break;
                         case csOIDRfc822:
-                            sb.Append(csNormalizedOIDRfc822 + ":" + San.Value + Environment.NewLine);
+                            sb.Append(csNormalizedOIDRfc822 + ":" + san.Value + Environment.NewLine);
                             break;
                         default:
-                            sb.Append(San.OID + ":" + San.Value + Environment.NewLine);
+                            sb.Append(san.OID + ":" + san.Value + Environment.NewLine);
                             break;
                     }
                 }
@@ -942,8 +942,8 @@ namespace WinCaApiEE.Controllers
             var generator = new Org.BouncyCastle.Crypto.Generators.RsaKeyPairGenerator();
             generator.Init(new KeyGenerationParameters(new SecureRandom(), 2048));
             var keyPair = generator.GenerateKeyPair();
-            var attributeFactory = new Asn1SignatureFactory("SHA256withRSA", keyPair.Private);
-            var csr = new Pkcs10CertificationRequest(attributeFactory,
+            var signatureFactory = new Asn1SignatureFactory("SHA256withRSA", keyPair.Private);
+            var csr = new Pkcs10CertificationRequest(signatureFactory,
                 new X509Name($"CN=test"),
                 keyPair.Public,
                 null);
@@ -1019,7 +1019,7 @@ namespace WinCaApiEE.Controllers
                 return unauthResponse;
             }
 
-            string guid = ConfigurationManager.AppSettings[commonName];
+            string permission = ConfigurationManager.AppSettings[commonName];
 
 
             if (!File.Exists(this.CAAuthFile))
@@ -1031,8 +1031,8 @@ namespace WinCaApiEE.Controllers
             }
 
             var auth = JsonConvert.DeserializeObject<CAAuth>(File.ReadAllText(this.CAAuthFile));
-            auth.GuidList.TryGetValue(commonName, out guid);
-            if (string.IsNullOrEmpty(guid))
+            auth.GuidList.TryGetValue(commonName, out permission);
+            if (string.IsNullOrEmpty(permission))
             {
                 Log.Debug("The given certificate is unauthenticated.");
                 APIGenericResponse response = new APIGenericResponse() { ErrorCode = 401, Message = "The given certificate is unauthenticated." };
@@ -1040,7 +1040,7 @@ namespace WinCaApiEE.Controllers
                 return unauthResponse;
             } 
 
-            if (!guid.Equals("1"))
+            if (!permission.Equals("1"))
             {
                 Log.Debug("The given certificate is unauthenticated as its permission is disabled");
                 APIGenericResponse response = new APIGenericResponse() { ErrorCode = 401, Message = "The given certificate is unauthenticated as its permission is disabled" };
@@ -1108,8 +1108,8 @@ namespace WinCaApiEE.Controllers
         private string ExtractCommonName(X509Certificate2 cert)
         {
             var parser = new X509CertificateParser();
-            var x509CertChain = parser.ReadCertificate(cert.RawData);
-            X509Name name = x509CertChain.SubjectDN;
+            var bcCert = parser.ReadCertificate(cert.RawData);
+            X509Name name = bcCert.SubjectDN;
             var list = name.GetValueList(X509Name.CN);
             if (list != null && list.Count > 0)
             {
