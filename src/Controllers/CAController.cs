@@ -258,7 +258,7 @@ namespace WinCaApiEE.Controllers
                 string certChains = null;
                 if (certificate.Subject.Equals(certificate.Issuer))
                 {
-                    certChains = PemUtil.ConvertCertToPem(((X509Certificate2)certificate).RawData);
+                    certChains = PemUtil.ConvertCertToPem(certificate.RawData);
                 } else
                 {
                     var certs = certificate.BuildCertificateChain();
@@ -778,7 +778,7 @@ namespace WinCaApiEE.Controllers
             {
                 DateTime now = DateTime.UtcNow;
                 DateTime notBefore = now.AddMinutes(1);
-                DateTime notAfter = notBefore.AddDays((double)req.Validity);
+                DateTime notAfter = notBefore.AddDays(req.Validity);
                 sb.Append("NotBefore:" + notBefore.ToString("o") + Environment.NewLine);
                 sb.Append("NotAfter:" + notAfter.ToString("o") + Environment.NewLine);
             }
@@ -883,7 +883,7 @@ namespace WinCaApiEE.Controllers
             {
                 DateTime now = DateTime.UtcNow;
                 DateTime notBefore = now.AddMinutes(1);
-                DateTime notAfter = notBefore.AddDays((double)req.Validity);
+                DateTime notAfter = notBefore.AddDays(req.Validity);
                 nameProperties["NotBefore"] = notBefore.ToString("o");
                 nameProperties["NotAfter"] = notAfter.ToString("o");
             }
