@@ -226,7 +226,6 @@ namespace WinCaApiEE.Controllers
         {
             try
             {
-                var chains = string.Empty;
                 string pathFile = this.CAStore + "cachain.crt";
                 if (!File.Exists(pathFile))
                 {
@@ -477,7 +476,6 @@ namespace WinCaApiEE.Controllers
             {
                 ADCSServiceEx adcsSvr = new ADCSServiceEx(this.CAConfig);
                 string base64CAcert = adcsSvr.QueryCACert();
-                var httpRes = new HttpResponseMessage(HttpStatusCode.OK);
                 var cert = new X509Certificate2(Convert.FromBase64String(base64CAcert));
                 var x509cert = new X509Certificate3(cert);
                 response.IssuerDN = x509cert.Issuer;
@@ -947,9 +945,7 @@ namespace WinCaApiEE.Controllers
                 new X509Name($"CN=test"),
                 keyPair.Public,
                 null);
-            var csrBytes = csr.GetEncoded();
-            var csrString = Convert.ToBase64String(csrBytes);
-            return csrString;
+            return Convert.ToBase64String(csr.GetEncoded());
         }
 
         private CngKeyCreationParameters CreateCreationParameters(CngProvider provider)
@@ -990,8 +986,7 @@ namespace WinCaApiEE.Controllers
                 if (mtlscert == null)
                 {
                     Log.Debug("client cert not found");
-                    var noClientCertResponse = this.SendResponse(new APIGenericResponse() { ErrorCode = 401 }, HttpStatusCode.Unauthorized);
-                    return noClientCertResponse;
+                    return this.SendResponse(new APIGenericResponse() { ErrorCode = 401 }, HttpStatusCode.Unauthorized);
                 }
 
                 cert = mtlscert;
@@ -1002,8 +997,7 @@ namespace WinCaApiEE.Controllers
             {
                 Log.Debug("Invalid client cert subject.");
                 APIGenericResponse response = new APIGenericResponse() { ErrorCode = 401, Message = "Invalid client cert subject." };
-                var unauthResponse = this.SendResponse(response, HttpStatusCode.Unauthorized);
-                return unauthResponse;
+                return this.SendResponse(response, HttpStatusCode.Unauthorized);
             }
             else
             {
@@ -1015,8 +1009,7 @@ namespace WinCaApiEE.Controllers
             {
                 Log.Debug("Invalid client cert subject common name.");
                 APIGenericResponse response = new APIGenericResponse() { ErrorCode = 401, Message = "Invalid client cert subject common name." };
-                var unauthResponse = this.SendResponse(response, HttpStatusCode.Unauthorized);
-                return unauthResponse;
+                return this.SendResponse(response, HttpStatusCode.Unauthorized);
             }
 
             string permission = ConfigurationManager.AppSettings[commonName];
@@ -1026,8 +1019,7 @@ namespace WinCaApiEE.Controllers
             {
                 Log.Debug("CA Authentication DB not found.");
                 APIGenericResponse response = new APIGenericResponse() { ErrorCode = 401, Message = "CA Authentication DB not found." };
-                var unauthResponse = this.SendResponse(response, HttpStatusCode.Unauthorized);
-                return unauthResponse;
+                return this.SendResponse(response, HttpStatusCode.Unauthorized);
             }
 
             var auth = JsonConvert.DeserializeObject<CAAuth>(File.ReadAllText(this.CAAuthFile));
@@ -1036,16 +1028,14 @@ namespace WinCaApiEE.Controllers
             {
                 Log.Debug("The given certificate is unauthenticated.");
                 APIGenericResponse response = new APIGenericResponse() { ErrorCode = 401, Message = "The given certificate is unauthenticated." };
-                var unauthResponse = this.SendResponse(response, HttpStatusCode.Unauthorized);
-                return unauthResponse;
+                return this.SendResponse(response, HttpStatusCode.Unauthorized);
             } 
 
             if (!permission.Equals("1"))
             {
                 Log.Debug("The given certificate is unauthenticated as its permission is disabled");
                 APIGenericResponse response = new APIGenericResponse() { ErrorCode = 401, Message = "The given certificate is unauthenticated as its permission is disabled" };
-                var unauthResponse = this.SendResponse(response, HttpStatusCode.Unauthorized);
-                return unauthResponse;
+                return this.SendResponse(response, HttpStatusCode.Unauthorized);
             }
 
             var caCert = this.GetCACertificate();
@@ -1053,16 +1043,14 @@ namespace WinCaApiEE.Controllers
             {
                 Log.Debug("Issuer not match");
                 APIGenericResponse response = new APIGenericResponse() { ErrorCode = 401, Message = "Issuer not match" };
-                var unauthResponse = this.SendResponse(response, HttpStatusCode.Unauthorized);
-                return unauthResponse;
+                return this.SendResponse(response, HttpStatusCode.Unauthorized);
             }
 
             if (!IsSignedBy(cert, caCert))
             {
                 Log.Debug("The client certificate signature does not verify against the CA certificate.");
                 APIGenericResponse response = new APIGenericResponse() { ErrorCode = 401, Message = "The client certificate signature does not verify against the CA certificate." };
-                var unauthResponse = this.SendResponse(response, HttpStatusCode.Unauthorized);
-                return unauthResponse;
+                return this.SendResponse(response, HttpStatusCode.Unauthorized);
             }
 
 
@@ -1071,8 +1059,7 @@ namespace WinCaApiEE.Controllers
             {
                 Log.Debug("The client certificate is expired or not yet valid.");
                 APIGenericResponse response = new APIGenericResponse() { ErrorCode = 401, Message = "The client certificate is expired or not yet valid." };
-                var unauthResponse = this.SendResponse(response, HttpStatusCode.Unauthorized);
-                return unauthResponse;
+                return this.SendResponse(response, HttpStatusCode.Unauthorized);
             }
 
 
